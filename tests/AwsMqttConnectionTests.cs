@@ -68,6 +68,7 @@ namespace Tests
         {
             Assert.False(Connection(c => throw new InvalidOperationException("no dongle")).Authenticate(_config));
             Assert.False(Connection(c => string.Empty).Authenticate(_config));
+            Assert.False(Connection(c => { _service.StopAsync().Wait(); return "answer"; }).Authenticate(_config));
             Start(new CognitoService.CognitoService("CUSTOM_CHALLENGE_V2.0"));
             Assert.False(Connection().Authenticate(_config));
         }

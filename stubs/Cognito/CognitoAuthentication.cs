@@ -1,7 +1,7 @@
 using Amazon.CognitoIdentityProvider;
 using Amazon.CognitoIdentityProvider.Model;
 
-// Stand-in for Amazon.Extensions.CognitoAuthentication, which no registry here serves.
+// Stand-in for Amazon.Extensions.CognitoAuthentication.
 namespace Amazon.Extensions.CognitoAuthentication
 {
     public class CognitoUserPool(string poolId, string clientId, AmazonCognitoIdentityProviderClient provider)

@@ -2,7 +2,7 @@ using Amazon.CognitoIdentity.Model;
 using Amazon.Runtime;
 using Amazon.SecurityToken;
 
-// Stand-in for AWSSDK.CognitoIdentity, which no registry here serves.
+// Stand-in for AWSSDK.CognitoIdentity.
 namespace Amazon.CognitoIdentity
 {
     public class AmazonCognitoIdentityConfig : JsonServiceConfig

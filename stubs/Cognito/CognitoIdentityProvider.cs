@@ -1,6 +1,6 @@
 using Amazon.Runtime;
 
-// Stand-in for AWSSDK.CognitoIdentityProvider, which no registry here serves.
+// Stand-in for AWSSDK.CognitoIdentityProvider.
 namespace Amazon.CognitoIdentityProvider
 {
     public class AmazonCognitoIdentityProviderConfig : JsonServiceConfig

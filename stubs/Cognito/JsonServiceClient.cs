@@ -13,13 +13,12 @@ namespace Amazon.Runtime
         public ICredentials? ProxyCredentials { get; set; }
     }
 
-    public abstract class JsonServiceClient
+    public abstract class JsonServiceClient : IDisposable
     {
         private readonly HttpClient _httpClient;
         private readonly Uri _serviceUrl;
         private readonly string _targetPrefix;
 
-        // AWS_ENDPOINT_URL when set, as for AWSSDK.Core's own clients.
         protected JsonServiceClient(JsonServiceConfig config, string service, string targetPrefix)
         {
             var handler = new HttpClientHandler();
@@ -47,6 +46,11 @@ namespace Amazon.Runtime
                 throw new AmazonServiceException($"{action}: {(int)response.StatusCode} {body}");
             }
             return JsonSerializer.Deserialize<TResponse>(body)!;
+        }
+
+        public void Dispose()
+        {
+            _httpClient.Dispose();
         }
     }
 }

@@ -42,6 +42,11 @@ namespace CognitoService
             return _app.Urls.First();
         }
 
+        public Task StopAsync()
+        {
+            return _app!.StopAsync();
+        }
+
         private async Task ServeAsync(HttpContext context)
         {
             var action = context.Request.Headers["X-Amz-Target"].ToString().Split('.').Last();
